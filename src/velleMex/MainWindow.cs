@@ -19,7 +19,7 @@ namespace velleMex
         private string SERVER_URL = "https://launcher-updates.example";
         private string VERSION_URI = "/api/version";
         private string APP_PATH = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + @"\zentelin\";
-        private string VERSION_PATH = "version.xml";
+        private string VERSION_PATH = AppDomain.CurrentDomain.BaseDirectory + "version.xml";
         private string EXTRACT_PATH = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + @"\zentelin\bin\";
         private string ZIP_PATH = "";
         private Version SERVER_VERSION;
@@ -52,8 +52,9 @@ namespace velleMex
                 }
 
                 String current = getVersion();
+                if (current == "") return;
                 SERVER_VERSION = new Version(strVersion);
-                if (new Version(current).CompareTo(SERVER_VERSION) == -1)
+                if (new Version(current).CompareTo(SERVER_VERSION) == -1 || !File.Exists(EXTRACT_PATH + @"zentelin.exe"))
                 {
                     Process[] localAll = Process.GetProcessesByName("zentelin");
                     if (localAll.Length > 0)
@@ -138,6 +139,12 @@ namespace velleMex
 
         void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message + "([-1000]지속 될 경우 관리자에게 문의하세요)");
+                Application.Current.MainWindow.Close();
+                return;
+            }
             unzip();
         }
 
@@ -184,7 +191,7 @@ namespace velleMex
                 {
                     XDocument loaded = XDocument.Load(VERSION_PATH);
                     XElement node = loaded.Element("Version");
-                    version = node.Value;
+                    version = new Version(node.Value).ToString();
                 }
                 else
                 {
