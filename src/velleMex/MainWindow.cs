@@ -41,11 +41,9 @@ namespace velleMex
                 string strVersion = "";
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    var statusCode = response.StatusCode;
-                    Console.WriteLine("status : " + statusCode);
+                    Console.WriteLine("status : " + response.StatusCode);
 
-                    var responseStream = response.GetResponseStream();
-                    using (System.IO.StreamReader reader = new System.IO.StreamReader(responseStream))
+                    using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                     {
                         strVersion = reader.ReadToEnd();
                     }
